@@ -33,7 +33,7 @@ build/OrbitaSetup.exe: 002_part/src/Orbita.cs $(STUBS) build/app.zip
 	$(MCS) -r:System.IO.Compression -resource:build/app.zip,app.zip -out:$@ 002_part/src/Orbita.cs $(STUBS)
 
 test: all
-	xvfb-run -a node --test --test-concurrency=1 test/
+	xvfb-run -a -s '-screen 0 1280x1024x24 -noreset' node --test --test-concurrency=1 --test-timeout=60000 test/
 
 clean:
 	rm -rf build

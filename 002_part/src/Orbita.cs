@@ -119,6 +119,7 @@ internal class Orbita
                 };
                 f.Controls.AddRange(new Control[] { title, text, link, run, cancel, go });
                 f.CancelButton = cancel;
+                cancel.Click += delegate { f.Close(); };
                 Application.Run(f);
             }
             return 0;
