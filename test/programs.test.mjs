@@ -88,7 +88,7 @@ test('launcher: opens the page, a second launch reuses it, and it ends with the 
   assert.equal(await first.exited, 0);
 });
 
-test('launcher errors: no server shows the error box, with --check the exception and exit 1', async () => {
+test('launcher errors: no server shows the error box, with --check the exception and exit 1; a wrong address ends the server', async () => {
   const server = join(user.root, 'server.mjs');
   renameSync(server, server + '.off');
   const shown = run(user, user.exe);
@@ -97,6 +97,12 @@ test('launcher errors: no server shows the error box, with --check the exception
   const checked = run(user, user.exe, '--check');
   assert.equal(await checked.exited, 1);
   assert.match(checked.err, /No se pudo iniciar Dordetro Cosmos/);
+  writeFileSync(server, "console.log('aviso'); setInterval(() => {}, 1000);");
+  const warned = run(user, user.exe, '--check');
+  assert.equal(await warned.exited, 1);
+  assert.match(warned.err, /Dirección local inesperada/);
+  await sleep(500);
+  assert.ok(!readdirSync('/proc').some((pid) => { try { return readlinkSync(`/proc/${pid}/cwd`) === user.root; } catch { return false; } }), 'server left running');
   renameSync(server + '.off', server);
 });
 

@@ -8,6 +8,7 @@
 using Microsoft.Win32;
 using Microsoft.CSharp.RuntimeBinder;
 using System;
+using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
 using System.Drawing;
@@ -121,7 +122,12 @@ class Orbita
         // A null line means standard output closed before any line was written, so the server's
         // standard error is shown instead.
         if (url == null) throw new Exception("No se pudo iniciar Dordetro Cosmos.\n" + p.StandardError.ReadToEnd());
-        if (!Regex.IsMatch(url, "^http://127\\.0\\.0\\.1:\\d{1,5}$")) throw new Exception("Dirección local inesperada.");
+        // Any other first line is not the local address, so the server is killed here too.
+        if (!Regex.IsMatch(url, "^http://127\\.0\\.0\\.1:\\d{1,5}$"))
+        {
+            if (!p.HasExited) p.Kill();
+            throw new Exception("Dirección local inesperada.");
+        }
         return url;
     }
     static void Remove()
@@ -130,9 +136,11 @@ class Orbita
         if (!StringComparer.OrdinalIgnoreCase.Equals(Application.ExecutablePath, exe)) return;
         if (MessageBox.Show("¿Desinstalar Dordetro Cosmos? Los datos guardados en tu navegador se conservarán.", Product, MessageBoxButtons.YesNo) != DialogResult.Yes) return;
         // Another launcher running from the same exe stops the uninstall before anything is
-        // deleted, and Main shows the exception as an error box.
+        // deleted, and Main shows the exception as an error box. A process whose main module can't
+        // be read (another user's, elevated or of another bitness) is skipped.
         foreach (Process p in Process.GetProcessesByName("Orbita"))
-            if (p.Id != Process.GetCurrentProcess().Id && p.MainModule.FileName == exe) throw new Exception("Primero cierra Dordetro Cosmos u Órbita desde el icono junto al reloj.");
+            try { if (p.Id != Process.GetCurrentProcess().Id && p.MainModule.FileName == exe) throw new Exception("Primero cierra Dordetro Cosmos u Órbita desde el icono junto al reloj."); }
+            catch (Win32Exception) { }
         foreach (string f in files)
             if (f != "Orbita.exe") File.Delete(Path.Combine(root, f));
         File.Delete(Path.Combine(root, "port.txt"));
