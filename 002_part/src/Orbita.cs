@@ -8,6 +8,7 @@
  * by Install, Shortcut and the dialog.
  */
 using System;
+using System.ComponentModel;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
@@ -219,6 +220,8 @@ internal class Orbita
                 }
                 finally
                 {
+                    // Releases the held port also when Address threw before the first Stop.
+                    hold.Stop();
                     if (!p.HasExited)
                     {
                         // Killing and waiting lets the process end before the cleanup below
@@ -256,12 +259,15 @@ internal class Orbita
         foreach (Process p in Process.GetProcessesByName("Orbita"))
         {
             // Blocks only copies of the installed Orbita.exe in this user session, whose files
-            // would be overwritten; same-named processes elsewhere are ignored.
-            if (p.SessionId == Process.GetCurrentProcess().SessionId && p.MainModule.FileName == exe) throw new Exception("Antes de actualizar, cierra " + Product + " u Órbita desde el icono junto al reloj. Si hay un aviso de la versión anterior, ciérralo también.");
+            // would be overwritten; same-named processes elsewhere, or whose main module can't be
+            // read (elevated or of another bitness), are ignored.
+            try { if (p.SessionId == Process.GetCurrentProcess().SessionId && p.MainModule.FileName == exe) throw new Exception("Antes de actualizar, cierra " + Product + " u Órbita desde el icono junto al reloj. Si hay un aviso de la versión anterior, ciérralo también."); }
+            catch (Win32Exception) { }
         }
         // A non-empty folder is accepted only when the uninstall key already exists, treating it
         // as an earlier install; otherwise extraction never starts.
-        if (Directory.Exists(root) && Directory.GetFileSystemEntries(root).Length > 0 && Registry.CurrentUser.OpenSubKey(Reg) == null) throw new Exception("La carpeta de destino ya contiene otros archivos: " + root);
+        using (var old = Registry.CurrentUser.OpenSubKey(Reg))
+            if (Directory.Exists(root) && Directory.GetFileSystemEntries(root).Length > 0 && old == null) throw new Exception("La carpeta de destino ya contiene otros archivos: " + root);
         Extract(root);
         using (var k = Registry.CurrentUser.CreateSubKey(Reg))
         {
