@@ -32,19 +32,19 @@ class Orbita
     static string[] files = { "Orbita.exe", "node.exe", "NODE-LICENSE.txt", "index.html", "style.css", "app.js", "hills.svg", "models.mjs", "server.mjs", "LEEME.md" };
     static Process Server(string dir, int port, bool open)
     {
-        ProcessStartInfo i = new ProcessStartInfo(Path.Combine(dir, "node.exe"), "server.mjs --desktop");
-        i.RedirectStandardOutput = true;
-        i.RedirectStandardError = true;
+        ProcessStartInfo si = new ProcessStartInfo(Path.Combine(dir, "node.exe"), "server.mjs --desktop");
+        si.RedirectStandardOutput = true;
+        si.RedirectStandardError = true;
         // Redirecting output requires UseShellExecute to be false, and Address reads the
         // redirected standard output.
-        i.UseShellExecute = false;
-        i.CreateNoWindow = true;
-        i.WorkingDirectory = dir;
+        si.UseShellExecute = false;
+        si.CreateNoWindow = true;
+        si.WorkingDirectory = dir;
         // The port reaches the server only through ORBITA_PORT, and removing NODE_OPTIONS keeps an
         // inherited value from affecting how node runs server.mjs.
-        i.EnvironmentVariables["ORBITA_PORT"] = port.ToString();
-        i.EnvironmentVariables.Remove("NODE_OPTIONS");
-        return Process.Start(i);
+        si.EnvironmentVariables["ORBITA_PORT"] = port.ToString();
+        si.EnvironmentVariables.Remove("NODE_OPTIONS");
+        return Process.Start(si);
     }
     static void Error(string msg)
     {
