@@ -282,8 +282,7 @@ internal class Orbita
         }
         Shortcut(start);
         if (link) Shortcut(desktop);
-        string[] links = new string[] { start, desktop };
-        foreach (string p in links)
+        foreach (string p in new string[] { start, desktop })
         {
             // Shortcuts with the older name are replaced only when they point at this same exe,
             // compared case-insensitively.
