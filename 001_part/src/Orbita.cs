@@ -110,15 +110,15 @@ class Orbita
     }
     static string Address(Process p)
     {
-        Task<string> line = p.StandardOutput.ReadLineAsync();
+        Task<string> task = p.StandardOutput.ReadLineAsync();
         // Only the first line is awaited. After 15 seconds the server is killed so it doesn't keep
         // running unseen.
-        if (!line.Wait(15000))
+        if (!task.Wait(15000))
         {
             if (!p.HasExited) p.Kill();
             throw new Exception("El servidor tardó demasiado en iniciar.");
         }
-        string url = line.Result;
+        string url = task.Result;
         // A null line means standard output closed before any line was written, so the server's
         // standard error is shown instead.
         if (url == null) throw new Exception("No se pudo iniciar Dordetro Cosmos.\n" + p.StandardError.ReadToEnd());
