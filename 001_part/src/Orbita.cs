@@ -6,13 +6,11 @@
  * installed files, matching shortcuts and the per-user uninstall registry key.
  */
 using Microsoft.Win32;
-using Microsoft.CSharp.RuntimeBinder;
 using System;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
 using System.Drawing;
-using System.Net.NetworkInformation;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using System.Threading.Tasks;

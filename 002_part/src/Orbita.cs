@@ -16,11 +16,9 @@ using System.IO.Compression;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
-using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows.Forms;
-using Microsoft.CSharp.RuntimeBinder;
 using Microsoft.Win32;
 
 internal class Orbita
